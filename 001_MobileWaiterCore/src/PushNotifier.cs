@@ -99,7 +99,7 @@ public sealed class PushNotifier
 
         // Резервы на приближении — их слушает весь зал: бронь делает hostess, нести еду всё равно
         // официанту. Случайный не поднимет телефон, а упущенный гость в банкетном зале стоит дороже.
-        var dueReserves = reserves.Where(r => r.Status == ReserveStatus.Scheduled
+        var dueReserves = reserves.Where(r => r.Status == ReserveStatus.New
                                               && r.Start > now
                                               && r.Start - now <= ReserveLead)
                                       .ToList();
