@@ -560,7 +560,7 @@ internal sealed class IikoPos : IPosGateway, IDisposable
             MarkOptional = i.Product.OuterEconomicActivityNomenclatureCode?.AllowSkipMarkScan ?? false,
             MarkTail = string.IsNullOrEmpty(i.CommodityMark) ? null : MarkCode.Tail(i.CommodityMark),
             MarkSkipped = string.IsNullOrEmpty(i.CommodityMark) && _markSkipped.ContainsKey(i.Id),
-            Status = i.Status == OrderItemStatus.NotPrinted ? Model.OrderItemStatus.New : Model.OrderItemStatus.Printed,
+            Status = i.Status == OrderItemStatus.NotPrinted ? Model.OrderItemStatus.New : Model.OrderItemStatus.Sent,
             Kitchen = i.Status switch
             {
                 OrderItemStatus.NotPrinted => null,
@@ -780,6 +780,40 @@ internal sealed class IikoPos : IPosGateway, IDisposable
 
         Submit(session, credentials);
         return added;
+    }
+
+    /// <summary>
+    /// Печать новых позиций на кухню: всех или выбранных. Касса может знать маркированный товар раньше плагина
+    /// и отказать за несколько штук в строке: тогда товар запоминается, его новые строки делятся по одной упаковке
+    /// и печать повторяется, с отделёнными строками, если позиции выбраны.
+    /// </summary>
+    public Model.Order SendToKitchen(StaffUser waiter, Guid orderId, IReadOnlyList<Guid>? itemIds)
+    {
+        var credentials = CredentialsOf(waiter);
+
+        void Print(IReadOnlyList<Guid>? ids)
+        {
+            var order = Os.GetOrderById(orderId);
+            var items = order.Items.OfType<IOrderProductItem>()
+                .Where(i => !i.Deleted && i.Status == OrderItemStatus.NotPrinted && (ids is null || ids.Contains(i.Id)))
+                .ToList<IOrderItem>();
+            Os.PrintOrderItems(order, items, credentials);
+        }
+
+        Call(() =>
+        {
+            try
+            {
+                Print(itemIds);
+            }
+            catch (FrontApiException ex) when (MarkedProductId(ex.Message) is { } productId)
+            {
+                _markedProducts[productId] = true;
+                var added = SplitMarkedLines(orderId, productId, credentials);
+                Print(itemIds?.Concat(added).ToList());
+            }
+        });
+        return Map(Os.GetOrderById(orderId));
     }
 
     public Model.Order PrintBill(StaffUser waiter, Guid orderId)
@@ -1517,9 +1551,9 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         IsBanquet = r.IsBanquet,
         Status = r.Status switch
         {
-            ReserveStatus.OrderCreated => Model.ReserveStatus.OrderCreated,
+            ReserveStatus.OrderCreated => Model.ReserveStatus.Started,
             ReserveStatus.Closed => Model.ReserveStatus.Closed,
-            _ => Model.ReserveStatus.Expected
+            _ => Model.ReserveStatus.New
         },
         Start = DateTime.SpecifyKind(r.EstimatedStartTime, DateTimeKind.Unspecified),
         DurationMinutes = (int)Math.Round(r.Duration.TotalMinutes),
