@@ -256,4 +256,163 @@ public class ApiJobsTests
         Assert.Contains("Пиво светлое 0,5", Names(merged.GetProperty("items")));
         Assert.Equal("deleted", phone.Get("api/v1/orders/" + Order103).Ok.GetProperty("status").GetString());
     }
+
+    [Fact]
+    public void Deleting_an_order_and_printed_items_with_a_removal_reason_and_a_manager()
+    {
+        using var stand = new Stand();
+        var phone = stand.SignIn("1111");
+        var fresh = NewOrder(phone, Table4, false, new { productId = Borsch });
+        phone.Delete("api/v1/orders/" + Id(fresh)).Ok.GetProperty("ok");
+        Assert.DoesNotContain(Id(fresh), phone.Get("api/v1/orders").Ok.EnumerateArray().Select(Id));
+
+        Assert.Equal(new[] { "Ошибка официанта", "Порча" }, Names(phone.Get("api/v1/removal-reasons").Ok));
+        var order = NewOrder(phone, Table4, true, new { productId = Borsch }, new { productId = Tea });
+        Assert.Equal("has_sent_items", phone.Delete("api/v1/orders/" + Id(order)).Error);
+        var borsch = new[] { Id(Item(order, "Борщ")) };
+        var path = $"api/v1/orders/{Id(order)}/items/delete-printed";
+        Assert.Equal("permission_required", phone.Post(path, new { itemIds = borsch, reasonId = WaiterMistake }).Error);
+        Assert.Equal("comment_required", phone.Post(path, new { itemIds = borsch, reasonId = Spoilt, managerPin = "9999" }).Error);
+        order = phone.Post(path, new { itemIds = borsch, reasonId = WaiterMistake, managerPin = "9999" }).Ok;
+        Assert.Equal(new[] { "Чай чёрный" }, Names(order.GetProperty("items")));
+        Assert.Equal(150m, order.GetProperty("total").GetDecimal());
+    }
+
+    [Fact]
+    public void Discounts_and_price_categories_with_the_managers_pin()
+    {
+        using var stand = new Stand();
+        var phone = stand.SignIn("1111");
+        Assert.Equal(new[] { "Скидка 10%", "Скидка сотрудника 20%" }, Names(phone.Get("api/v1/discount-types").Ok));
+        Assert.Equal(new[] { "Банкетная" }, Names(phone.Get("api/v1/price-categories").Ok));
+
+        var order = phone.Post($"api/v1/orders/{Order101}/discounts", new { discountTypeId = Discount10 }).Ok;
+        Assert.Equal((850m, 765m), (order.GetProperty("fullSum").GetDecimal(), order.GetProperty("total").GetDecimal()));
+        Assert.Equal(85m, order.GetProperty("discounts")[0].GetProperty("sum").GetDecimal());
+        Assert.Equal("discount_already_added", phone.Post($"api/v1/orders/{Order101}/discounts", new { discountTypeId = Discount10 }).Error);
+        Assert.Equal(850m, phone.Post($"api/v1/orders/{Order101}/discounts/{Discount10}/remove").Ok.GetProperty("total").GetDecimal());
+
+        Assert.Equal("permission_required", phone.Post($"api/v1/orders/{Order101}/price-category", new { priceCategoryId = Banquet }).Error);
+        Assert.Equal("Банкетная", phone.Post($"api/v1/orders/{Order101}/price-category", new { priceCategoryId = Banquet, managerPin = "9999" })
+            .Ok.GetProperty("priceCategoryName").GetString());
+    }
+
+    [Fact]
+    public void Bill_is_printed_blocks_new_items_and_is_cancelled_by_a_manager()
+    {
+        using var stand = new Stand();
+        var phone = stand.SignIn("1111");
+        Assert.Equal("has_unsent_items", phone.Post($"api/v1/orders/{Order101}/bill").Error);
+        phone.Post($"api/v1/orders/{Order101}/send").Ok.GetProperty("id");
+        Assert.Equal("bill", phone.Post($"api/v1/orders/{Order101}/bill").Ok.GetProperty("status").GetString());
+        Assert.Equal("order_bill_printed", phone.Post($"api/v1/orders/{Order101}/items", new { items = new[] { new { productId = Tea } } }).Error);
+        Assert.Equal("permission_required", phone.Post($"api/v1/orders/{Order101}/bill/cancel").Error);
+        Assert.Equal("new", phone.Post($"api/v1/orders/{Order101}/bill/cancel", new { managerPin = "9999" }).Ok.GetProperty("status").GetString());
+        Assert.Equal("no_bill", phone.Post($"api/v1/orders/{Order101}/bill/cancel", new { managerPin = "9999" }).Error);
+    }
+
+    [Fact]
+    public void Payment_with_cash_and_card_closes_the_order_and_gives_change_from_cash()
+    {
+        using var stand = new Stand();
+        var phone = stand.SignIn("1111");
+        Assert.Equal(new[] { "Наличные", "Банковская карта", "Бонусы партнёра", "Оплата по QR" }, Names(phone.Get("api/v1/payment-types").Ok));
+        var order = NewOrder(phone, Table4, true, new { productId = Borsch }, new { productId = Tea });
+        phone.Post($"api/v1/orders/{Id(order)}/bill").Ok.GetProperty("id");
+        var paid = phone.Post($"api/v1/orders/{Id(order)}/pay", new { payments = new[] { new { typeId = Card, sum = 300m }, new { typeId = Cash, sum = 500m } } }).Ok;
+        Assert.Equal((300m, "closed"), (paid.GetProperty("change").GetDecimal(), paid.GetProperty("order").GetProperty("status").GetString()));
+        Assert.DoesNotContain(Id(order), phone.Get("api/v1/orders").Ok.EnumerateArray().Select(Id));
+        Assert.Equal("order_closed", phone.Post($"api/v1/orders/{Id(order)}/comment", new { comment = "x" }).Error);
+    }
+
+    [Fact]
+    public void Guests_are_found_by_any_spelling_of_their_phone_created_and_bound_to_orders()
+    {
+        using var stand = new Stand();
+        var phone = stand.SignIn("1111");
+        Assert.Equal(new[] { "Иван Петров" }, Names(phone.Get("api/v1/customers?query=8%20916%20123-45-67").Ok));
+        Assert.Equal(new[] { "Иван Петров" }, Names(phone.Get("api/v1/customers?query=1001").Ok));
+        Assert.Empty(phone.Get("api/v1/customers?query=%2B79990000000").Ok.EnumerateArray());
+        Assert.Equal("query_too_short", phone.Get("api/v1/customers?query=89").Error);
+
+        var created = phone.Post("api/v1/customers", new { name = "Ольга", phone = "8 (926) 555-44-33", cardNumber = "2002" }).Ok;
+        Assert.Equal(("Ольга", "+79265554433"), (created.GetProperty("name").GetString(), created.GetProperty("phone").GetString()));
+        Assert.Equal("card_taken", phone.Post("api/v1/customers", new { name = "Ещё", phone = "89265554434", cardNumber = "2002" }).Error);
+        Assert.Equal(new[] { "Ольга" }, Names(phone.Get("api/v1/customers?query=79265554433").Ok));
+
+        var order = phone.Post($"api/v1/orders/{Order101}/customers", new { customerId = Id(created) }).Ok;
+        Assert.Equal(new[] { "Ольга" }, Names(order.GetProperty("customers")));
+        Assert.Equal("customer_already_added", phone.Post($"api/v1/orders/{Order101}/customers", new { customerId = Id(created) }).Error);
+        Assert.Empty(phone.Delete($"api/v1/orders/{Order101}/customers/{Id(created)}").Ok.GetProperty("customers").EnumerateArray());
+    }
+
+    [Fact]
+    public void Reserves_are_listed_created_changed_cancelled_opened_and_preordered()
+    {
+        using var stand = new Stand();
+        var phone = stand.SignIn("1111");
+        Assert.Equal(new[] { Reserve5, BanquetReserve }, phone.Get("api/v1/reserves").Ok.EnumerateArray().Select(Id));
+        Assert.Equal("Мария Сидорова", phone.Get("api/v1/reserves/" + Reserve5).Ok.GetProperty("customer").GetProperty("name").GetString());
+        var tomorrow = DateTime.Today.AddDays(1);
+        Assert.Empty(phone.Get("api/v1/reserves?date=" + tomorrow.AddDays(1).ToString("yyyy-MM-dd")).Ok.EnumerateArray());
+
+        var start = tomorrow.AddHours(19);
+        var created = phone.Post("api/v1/reserves", new { start, durationMinutes = 90, guestsCount = 2, tableIds = new[] { Table4 }, customerName = "Олег", phone = "+7 916 000-11-22" }).Ok;
+        Assert.Equal(("new", "Олег"), (created.GetProperty("status").GetString(), created.GetProperty("customer").GetProperty("name").GetString()));
+        var changed = phone.Post("api/v1/reserves/" + Id(created), new { guestsCount = 4, comment = "Торт" }).Ok;
+        Assert.Equal((4, 90, "Торт"), (changed.GetProperty("guestsCount").GetInt32(), changed.GetProperty("durationMinutes").GetInt32(), changed.GetProperty("comment").GetString()));
+        Assert.Equal("permission_required", phone.Post($"api/v1/reserves/{Id(created)}/cancel", new { reason = "didNotCome" }).Error);
+        phone.Post($"api/v1/reserves/{Id(created)}/cancel", new { reason = "didNotCome", managerPin = "9999" }).Ok.GetProperty("ok");
+        Assert.Equal(404, phone.Get("api/v1/reserves/" + Id(created)).Status);
+
+        var opened = phone.Post($"api/v1/reserves/{Reserve5}/open").Ok;
+        Assert.Equal((Table5, 3, "Анна"), (opened.GetProperty("tableId").GetString(), opened.GetProperty("guests").GetArrayLength(), opened.GetProperty("waiterName").GetString()));
+        Assert.Equal("started", phone.Get("api/v1/reserves/" + Reserve5).Ok.GetProperty("status").GetString());
+
+        var preorder = phone.Post($"api/v1/reserves/{BanquetReserve}/order").Ok;
+        Assert.Equal(Id(preorder), phone.Get("api/v1/reserves/" + BanquetReserve).Ok.GetProperty("orderId").GetString());
+        Assert.DoesNotContain(Id(preorder), phone.Get("api/v1/orders?mine=false").Ok.EnumerateArray().Select(Id));
+        Assert.Equal(Id(preorder), Id(phone.Post($"api/v1/reserves/{BanquetReserve}/order").Ok));
+        Assert.Equal(Id(preorder), Id(phone.Post($"api/v1/reserves/{BanquetReserve}/open").Ok));
+    }
+
+    [Fact]
+    public void Deliveries_are_created_on_a_street_and_listed()
+    {
+        using var stand = new Stand();
+        var phone = stand.SignIn("1111");
+        Assert.Equal(new[] { "Парковая", "Старая Парковая" }, Names(phone.Get("api/v1/streets?query=парк").Ok));
+        var list = phone.Get("api/v1/deliveries").Ok;
+        Assert.True(list.GetProperty("courierAllowed").GetBoolean() && list.GetProperty("pickupAllowed").GetBoolean() && list.GetProperty("hasStreets").GetBoolean());
+        Assert.Empty(list.GetProperty("orders").EnumerateArray());
+
+        var order = phone.Post("api/v1/deliveries", new
+        {
+            phone = "89161234567", customerId = Ivan, streetId = Tverskaya, house = "5", flat = "10",
+            items = new[] { new { productId = Borsch, amount = 2 } }, comment = "Домофон 10",
+        }).Ok;
+        var delivery = order.GetProperty("delivery");
+        Assert.Equal(("Тверская, д. 5, кв. 10", "+79161234567", 700m), (delivery.GetProperty("address").GetString(), delivery.GetProperty("phone").GetString(), order.GetProperty("total").GetDecimal()));
+        var listed = phone.Get("api/v1/deliveries").Ok.GetProperty("orders")[0];
+        Assert.Equal((Id(order), true, 1), (Id(listed), listed.GetProperty("isMine").GetBoolean(), listed.GetProperty("newItemsCount").GetInt32()));
+        Assert.Equal("house_required", phone.Post("api/v1/deliveries", new { phone = "89161234567", customerId = Ivan, streetId = Tverskaya, items = new[] { new { productId = Borsch } } }).Error);
+    }
+
+    [Fact]
+    public void Waiter_cabinet_stats_and_history_come_from_the_closed_orders()
+    {
+        using var stand = new Stand();
+        var phone = stand.SignIn("1111");
+        var now = DateTime.Now;
+        var closedToday = now.AddMinutes(-30).Date == now.Date;
+        var monthStart = new DateTime(now.Year, now.Month, 1);
+        var stats = phone.Get("api/v1/me/stats?period=month").Ok;
+        Assert.Equal((now.AddMinutes(-30) >= monthStart ? 1500m : 0) + (now.AddDays(-2) >= monthStart ? 640m : 0), stats.GetProperty("revenue").GetDecimal());
+        Assert.Contains(stats.GetProperty("rating").EnumerateArray(), r => r.GetProperty("isMe").GetBoolean() == (r.GetProperty("name").GetString() == "Анна"));
+        var history = phone.Get("api/v1/history?period=" + (closedToday ? "today" : "yesterday")).Ok;
+        Assert.Equal(new[] { Closed95 }, history.EnumerateArray().Select(Id));
+        var closed = phone.Get("api/v1/history/" + Closed95).Ok;
+        Assert.Equal((100m, "Банковская карта"), (closed.GetProperty("tips").GetDecimal(), closed.GetProperty("payments")[0].GetProperty("name").GetString()));
+        Assert.Equal(404, phone.Get("api/v1/history/80000000-0000-0000-0000-000000000012").Status);
+    }
 }
