@@ -276,7 +276,7 @@ namespace Resto.Front.Api.StandIn
                 var o = w.Order(order);
                 if (o.Items.All(i => i.Deleted)) throw new ConstraintViolationException($"Order {o.Number} doesn't have items");
                 if (o.Items.FirstOrDefault(i => !i.Deleted && i.Product.IsMarked && i.CommodityMark is null) is { } unmarked)
-                    throw new ConstraintViolationException($"Cannot print bill cheque: unscanned product's mark ({unmarked.Product.Name} ({unmarked.Id}))");
+                    throw new ConstraintViolationException($"Cannot print bill cheque with an unscanned product's mark ({unmarked.Product.Name} ({unmarked.Id}))");
                 o.Status = OrderStatus.Bill;
             });
 

@@ -323,6 +323,8 @@ public class ApiJobsTests
         Assert.Equal((300m, "closed"), (paid.GetProperty("change").GetDecimal(), paid.GetProperty("order").GetProperty("status").GetString()));
         Assert.DoesNotContain(Id(order), phone.Get("api/v1/orders").Ok.EnumerateArray().Select(Id));
         Assert.Equal("order_closed", phone.Post($"api/v1/orders/{Id(order)}/comment", new { comment = "x" }).Error);
+        Assert.Contains(Id(order), phone.Get("api/v1/history").Ok.EnumerateArray().Select(Id));
+        Assert.Contains(phone.Get("api/v1/me/stats").Ok.GetProperty("topItems").EnumerateArray(), i => i.GetProperty("name").GetString() == "Борщ");
     }
 
     [Fact]
