@@ -379,7 +379,7 @@ public class ApiJobsTests
     }
 
     [Fact]
-    public void Deliveries_are_created_on_a_street_and_listed()
+    public void Deliveries_are_created_on_a_street_listed_and_cancelled()
     {
         using var stand = new Stand();
         var phone = stand.SignIn("1111");
@@ -398,6 +398,8 @@ public class ApiJobsTests
         var listed = phone.Get("api/v1/deliveries").Ok.GetProperty("orders")[0];
         Assert.Equal((Id(order), true, 1), (Id(listed), listed.GetProperty("isMine").GetBoolean(), listed.GetProperty("newItemsCount").GetInt32()));
         Assert.Equal("house_required", phone.Post("api/v1/deliveries", new { phone = "89161234567", customerId = Ivan, streetId = Tverskaya, items = new[] { new { productId = Borsch } } }).Error);
+        phone.Delete("api/v1/orders/" + Id(order)).Ok.GetProperty("ok");
+        Assert.Empty(phone.Get("api/v1/deliveries").Ok.GetProperty("orders").EnumerateArray());
     }
 
     [Fact]

@@ -108,7 +108,7 @@ public class PluginTests
     }
 
     [Fact]
-    public void A_dish_that_turns_ready_reaches_its_waiters_token_and_a_token_the_service_does_not_know_is_dropped()
+    public void A_ready_dish_reaches_its_waiters_token_an_upcoming_reserve_every_token_and_an_unknown_token_is_dropped()
     {
         var pushed = new ConcurrentQueue<string>();
         var port = Stand.FreePort();
@@ -123,10 +123,13 @@ public class PluginTests
         stand.Till.CookingStartsAfter = stand.Till.ReadyAfter = TimeSpan.Zero;
         NewOrder(anna, Table4, true, new { productId = Borsch });
         NewOrder(boris, Table10, true, new { productId = Tea });
+        var start = DateTime.Now.AddMinutes(10);
+        anna.Post("api/v1/reserves", new { start, durationMinutes = 60, guestsCount = 2, tableIds = new[] { Table4 }, customerId = Ivan }).Ok.GetProperty("id");
 
         Eventually(() => stand.Service.Devices.Find(boris.DeviceKey!)!.PushToken == null, 20, "the unknown token is dropped");
         Assert.Contains(pushed, m => m.StartsWith("ExponentPushToken[anna]: 4 · готово — Борщ — можно подавать"));
         Assert.DoesNotContain(pushed, m => m.StartsWith("ExponentPushToken[anna]") && m.Contains("Чай"));
+        Eventually(() => pushed.Any(m => m.StartsWith($"ExponentPushToken[anna]: Бронь в {start:HH:mm} · 4 — Иван Петров, 2 гост.")), 10, "the upcoming reserve is pushed");
         Assert.Equal("ExponentPushToken[anna]", stand.Service.Devices.Find(anna.DeviceKey!)!.PushToken);
     }
 }
