@@ -243,7 +243,7 @@ namespace Resto.Front.Api.Data.Security
 
 namespace Resto.Front.Api.Data.Assortment
 {
-    public enum ProductType { Dish, Good, Modifier, Service, Bottle, Beverage }
+    public enum ProductType { Dish, Good, Modifier, Bottle, Beverage }
 
     public interface IHierarchicalMenu
     {
@@ -589,7 +589,7 @@ namespace Resto.Front.Api.Data.Print
 
 namespace Resto.Front.Api.Data.Search
 {
-    public enum SearchType { Equals, Contains }
+    public enum SearchType { Equals }
 
     public enum ClientFields { All, Phone }
 }

@@ -325,9 +325,7 @@ namespace Resto.Front.Api.StandIn
 
         public IReadOnlyList<IClient>? SearchClients(string query, ICredentials credentials, SearchType searchType, ClientFields fields)
         {
-            bool Match(string? value) => value != null && (searchType == SearchType.Equals
-                ? string.Equals(value, query, StringComparison.OrdinalIgnoreCase)
-                : value.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
+            bool Match(string? value) => string.Equals(value, query, StringComparison.OrdinalIgnoreCase);
             lock (_lock)
                 return _clients.Values.Where(c => c.Phones.Any(Match)
                     || fields == ClientFields.All && (Match(c.Name) || Match(c.Surname) || Match(c.Name + " " + c.Surname) || Match(c.CardNumber))).ToList();
