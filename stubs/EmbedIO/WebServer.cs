@@ -6,11 +6,11 @@ using System.Text;
 
 namespace EmbedIO
 {
-    public enum HttpVerbs { Any, Delete, Get, Head, Options, Patch, Post, Put }
+    public enum HttpVerbs { Any, Delete, Get, Options, Post }
 
-    public enum HttpListenerMode { EmbedIO, Microsoft }
+    public enum HttpListenerMode { EmbedIO }
 
-    public enum WebServerState { Created, Loading, Listening, Stopping, Stopped }
+    public enum WebServerState { Listening, Stopped }
 
     public sealed class WebServerStateChangedEventArgs : EventArgs
     {
@@ -22,7 +22,7 @@ namespace EmbedIO
     {
         internal List<string> Prefixes { get; } = new();
         public WebServerOptions WithUrlPrefix(string prefix) { Prefixes.Add(prefix); return this; }
-        /// <summary>Both modes run on HttpListener here.</summary>
+        /// <summary>The server runs on HttpListener here whatever the mode.</summary>
         public WebServerOptions WithMode(HttpListenerMode mode) => this;
     }
 

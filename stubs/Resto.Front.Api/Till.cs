@@ -335,14 +335,16 @@ namespace Resto.Front.Api.StandIn
         public IClient GetClientById(Guid id) => TryGetClientById(id) ?? throw new ConstraintViolationException($"Client {id} not found");
         public IClient? TryGetClientById(Guid id) { lock (_lock) return _clients.TryGetValue(id, out var c) ? c : null; }
 
+        /// <summary>False when the guest is in the order already: then the order is left as it was.</summary>
         public bool AddClientToOrder(IOrder order, IClient client, ICredentials credentials) =>
             Change((User)credentials, w =>
             {
                 var ids = w.Order(order).CustomerIds;
-                if (!ids.Contains(client.Id)) ids.Add(client.Id);
-                else w.Orders.Clear();
+                if (ids.Contains(client.Id)) w.Orders.Clear();
+                else ids.Add(client.Id);
             }).Orders.Count > 0;
 
+        /// <summary>False when the guest is not in the order: then the order is left as it was.</summary>
         public bool RemoveOrderClient(IOrder order, IClient client, ICredentials credentials) =>
             Change((User)credentials, w =>
             {
