@@ -123,7 +123,7 @@ namespace Resto.Front.Api.StandIn
                 o.Items.Add(new ProductItem
                 {
                     Id = id, Product = p, Size = (Size?)size, Guest = guest is null ? null : o.Guest(guest.Id), Amount = amount,
-                    Price = price ?? ((Size?)size)?.Price ?? p.Price, IsPricePredefined = price != null, Course = course,
+                    Price = price ?? _till.GetPrice(p, size, null, DateTime.Now), IsPricePredefined = price != null, Course = course,
                 });
             });
 

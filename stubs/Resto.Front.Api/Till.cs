@@ -96,24 +96,24 @@ namespace Resto.Front.Api.StandIn
             {
                 Id = s.Id, Number = s.Number, Status = s.Status, Revision = 1, OpenTime = now.AddMinutes(-s.OpenedMinutesAgo),
                 CloseTime = s.Status == OrderStatus.Closed ? now.AddMinutes(-s.ClosedMinutesAgo) : null,
-                Tables = s.TableIds.Select(TableById).ToList(), Waiter = s.WaiterId is { } w ? _data.Users.First(u => u.Id == w) : null,
+                Tables = s.TableIds.Select(TableById).ToList(), Waiter = s.WaiterId is { } w ? UserById(w) : null,
                 EstimatedGuestsCount = s.Guests, Guests = Enumerable.Range(1, s.Guests).Select(i => new Guest { Name = "Гость " + i, Rank = i - 1 }).ToList(),
                 Donations = s.Donation > 0 ? new List<Donation> { new() { Sum = s.Donation } } : new List<Donation>(),
                 ReserveId = s.ReserveId,
             };
             foreach (var i in s.Items)
             {
-                var product = _data.Products.First(p => p.Id == i.ProductId);
+                var product = (Product)GetProductById(i.ProductId);
                 var size = product.Sizes.FirstOrDefault(z => z.Id == i.SizeId);
                 order.Items.Add(new ProductItem
                 {
                     Id = Guid.NewGuid(), Product = product, Size = size, Guest = order.Guests.ElementAtOrDefault(i.Guest), Amount = i.Amount,
-                    Price = size?.Price ?? product.Price, Course = (OrderItemCourse)product.Course,
+                    Price = GetPrice(product, size, null, now), Course = (OrderItemCourse)product.Course,
                     Status = i.Status, PrintTime = i.Status == OrderItemStatus.NotPrinted ? null : order.OpenTime,
-                    AssignedModifiers = i.Modifiers.Select(m => new ModifierItem
+                    AssignedModifiers = i.Modifiers.Select(m =>
                     {
-                        Product = GetProductById(m.ProductId), ProductGroup = m.GroupId is { } g ? GetProductGroupById(g) : null,
-                        Amount = m.Amount, Price = GetProductById(m.ProductId).Price,
+                        var modifier = GetProductById(m.ProductId);
+                        return new ModifierItem { Product = modifier, ProductGroup = m.GroupId is { } g ? GetProductGroupById(g) : null, Amount = m.Amount, Price = modifier.Price };
                     }).ToList(),
                 });
             }
