@@ -127,7 +127,7 @@ public static class PosText
             _ => "В заказе нет блюд"),
 
         // Отличает «смены нет» от остальных причин.
-        (Rx("cash ?(register )?shift .*closed|shift is not open|no open (cash )?shift"),
+        (Rx("cash ?(register )?shift .*closed|(?<!personal )shift is not open|no open (cash )?shift"),
             _ => "Кассовая смена закрыта. Откройте смену на кассе"),
 
         // Личная смена официанта — отдельно от кассовой.

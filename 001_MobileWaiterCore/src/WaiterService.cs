@@ -312,6 +312,8 @@ namespace MobileWaiter.Core
 
         public Order RemoveCustomer(StaffUser me, Guid orderId, Guid customerId)
         {
+            Off(Settings.AllowCustomers, "customers_off",
+                "Гости и бонусы с телефона выключены в настройках QuaveNix на кассе");
             var order = EditableOrder(me, orderId, allowBill: true);
             if (order.Customers.All(c => c.Id != customerId))
                 throw WaiterError.NotFound("Гость в заказе");

@@ -90,6 +90,7 @@ public class TextRulesTests
     [Theory]
     [InlineData("Product Пиво, id 0b6f4a34-8e4e-4e44-9c8e-1b3f3c0f2a11 with commodity mark must be single", "«Пиво» — маркированный товар")]
     [InlineData("Cash register shift is closed", "Кассовая смена закрыта")]
+    [InlineData("Personal shift is not open", "Личная смена не открыта")]
     [InlineData("Order is closed", "Заказ уже закрыт")]
     [InlineData("Заказ занят", "Заказ занят")]
     [InlineData("Something odd", "Касса не приняла действие")]

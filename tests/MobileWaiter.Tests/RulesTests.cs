@@ -102,6 +102,7 @@ public class RulesTests
         Assert.Equal("payment_off", anna.Post($"api/v1/orders/{Order101}/pay", new { payments = new[] { new { typeId = Cash, sum = 850m } } }).Error);
         Assert.Equal("bill_off", anna.Post($"api/v1/orders/{Order101}/bill").Error);
         Assert.Equal("customers_off", anna.Get("api/v1/customers?query=Иван").Error);
+        Assert.Equal("customers_off", anna.Delete($"api/v1/orders/{Order101}/customers/{Guid.NewGuid()}").Error);
         Assert.Equal("discounts_off", anna.Post($"api/v1/orders/{Order101}/discounts", new { discountTypeId = Discount10 }).Error);
         Assert.Equal("history_off", anna.Get("api/v1/history").Error);
         var features = anna.Get("api/v1/me").Ok.GetProperty("features");
