@@ -10,23 +10,27 @@ namespace MobileWaiter.IikoPlugin
     {
         private static readonly object Lock = new object();
         private static PairingForm _current;
+        private static bool _opening;
 
         /// <summary>
         /// Only one pairing window exists at a time. A second call brings the open one to the front
-        /// and returns.
+        /// and returns; while the window is still opening, it just returns.
         /// </summary>
         public static void Show(WaiterService service, IikoPos pos, string publicUrl, Action<string> log)
         {
             lock (Lock)
             {
+                if (_opening) return;
                 if (_current != null && !_current.IsDisposed)
                 {
                     var open = _current;
                     // BeginInvoke is needed because the form belongs to its own UI thread.
-                    // Touching it directly from here would be a cross-thread call.
-                    open.BeginInvoke(new Action(() => Front.Raise(open)));
+                    // Touching it directly from here would be a cross-thread call. Before its
+                    // handle exists the form can't take it; it comes to the front as it opens.
+                    if (open.IsHandleCreated) open.BeginInvoke(new Action(() => Front.Raise(open)));
                     return;
                 }
+                _opening = true;
             }
 
             // Taken before the new form exists, so this is whatever window is in front now. It
@@ -38,7 +42,7 @@ namespace MobileWaiter.IikoPlugin
                 try
                 {
                     var form = new PairingForm(service, pos, publicUrl, iiko, log);
-                    lock (Lock) _current = form;
+                    lock (Lock) { _current = form; _opening = false; }
 
                     Application.Run(form);
                 }
@@ -50,7 +54,7 @@ namespace MobileWaiter.IikoPlugin
                 {
                     // Cleared even when the form failed to open, so the next Show starts a fresh
                     // window.
-                    lock (Lock) _current = null;
+                    lock (Lock) { _current = null; _opening = false; }
                 }
             });
 

@@ -62,6 +62,7 @@ public class PluginTests
     public void Pairing_window_shows_qr_code_and_tabs_and_closes_after_a_phone_pairs_but_not_on_a_settings_tab()
     {
         using var stand = new Stand();
+        stand.Till.PluginsMenu.Single().Value();
         var form = OpenPairingWindow(stand);
         var code = stand.Service.Devices.GetPairingCode();
         var tabs = OnUi(form, () => All(form).OfType<TabControl>().Single());
@@ -74,6 +75,7 @@ public class PluginTests
         stand.Service.Devices.Pair(code, "Новый телефон");
         Thread.Sleep(4000);
         Assert.False(form.IsDisposed);
+        Assert.Single(Application.OpenForms.OfType<PairingForm>());
 
         OnUi(form, () => tabs.SelectedIndex = 0);
         Eventually(() => form.IsDisposed, 8, "the pairing window closes");
