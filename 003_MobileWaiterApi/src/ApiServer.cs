@@ -118,7 +118,7 @@ namespace MobileWaiter.Api
                 var result = await Route(ctx, ctx.Request.HttpVerb, path.Split(new[] { '/' }, System.StringSplitOptions.RemoveEmptyEntries));
                 // Any POST or DELETE that returns without throwing advances the change counter
                 // before the response is written, which wakes long-polling phones. A request that
-                // throws never bumps it.
+                // throws doesn't bump it here (added items that fail to send bump it in their route).
                 if (ctx.Request.HttpVerb == HttpVerbs.Post || ctx.Request.HttpVerb == HttpVerbs.Delete) _service.Changes.Bump();
                 switch (result)
                 {
@@ -300,8 +300,17 @@ namespace MobileWaiter.Api
                     var body = await ReadBody<AddItemsRequest>(ctx);
                     var order = _service.AddItems(me, Guid.Parse(r[1]), body.Items ?? new List<NewOrderItem>(), body.Revision);
                     // With Send set, the returned order's id goes to SendToKitchen with no item
-                    // list once the items are added.
-                    return body.Send ? _service.SendToKitchen(me, order.Id) : order;
+                    // list once the items are added. If sending fails, the items stay added, so
+                    // the change counter is bumped before the error goes out.
+                    try
+                    {
+                        return body.Send ? _service.SendToKitchen(me, order.Id) : order;
+                    }
+                    catch
+                    {
+                        _service.Changes.Bump();
+                        throw;
+                    }
                 }
                 case (HttpVerbs.Post, "orders/{id}/send"):
                 {
