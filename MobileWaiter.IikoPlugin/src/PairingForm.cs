@@ -68,19 +68,19 @@ namespace MobileWaiter.IikoPlugin
             layout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             layout.RowStyles.Add(new RowStyle(SizeType.Absolute, 64));
 
-            layout.Controls.Add(Text1("Подключить телефон", 18, FontStyle.Bold, Ink));
-            layout.Controls.Add(Text1("В приложении QuaveNix нажмите «Сканировать QR» и наведите камеру на код. Или введите адрес и цифры вручную.", 11, FontStyle.Regular, Muted));
+            layout.Controls.Add(TextLabel("Подключить телефон", 18, FontStyle.Bold, Ink));
+            layout.Controls.Add(TextLabel("В приложении QuaveNix нажмите «Сканировать QR» и наведите камеру на код. Или введите адрес и цифры вручную.", 11, FontStyle.Regular, Muted));
 
             _qr = new PictureBox { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom, Margin = new Padding(0, 8, 0, 8) };
             layout.Controls.Add(_qr);
 
-            _code = Text1("", 40, FontStyle.Bold, Ink);
+            _code = TextLabel("", 40, FontStyle.Bold, Ink);
             _code.Font = new Font("Consolas", 40, FontStyle.Bold);
             layout.Controls.Add(_code);
 
-            layout.Controls.Add(Text1("Адрес кассы: " + publicUrl + "\nКод одноразовый, действует 10 минут.", 11, FontStyle.Regular, Muted));
+            layout.Controls.Add(TextLabel("Адрес кассы: " + publicUrl + "\nКод одноразовый, действует 10 минут.", 11, FontStyle.Regular, Muted));
 
-            _status = Text1("", 14, FontStyle.Bold, Accent);
+            _status = TextLabel("", 14, FontStyle.Bold, Accent);
             layout.Controls.Add(_status);
 
             var close = new Button
@@ -124,13 +124,13 @@ namespace MobileWaiter.IikoPlugin
             // Polls once a second to pick up a new device, pick up a changed code, and push the
             // window back on top.
             _timer = new System.Windows.Forms.Timer { Interval = 1000 };
-            _timer.Tick += (_, __) => Refresh1();
+            _timer.Tick += (_, __) => RefreshPairing();
             // Runs once right away so the code and QR appear before the first tick.
-            Refresh1();
+            RefreshPairing();
             _timer.Start();
         }
 
-        private static Label Text1(string text, float size, FontStyle style, Color color)
+        private static Label TextLabel(string text, float size, FontStyle style, Color color)
         {
             return new Label
             {
@@ -145,7 +145,7 @@ namespace MobileWaiter.IikoPlugin
             };
         }
 
-        private void Refresh1()
+        private void RefreshPairing()
         {
             // An empty status means success hasn't been shown yet. While a settings tab is
             // selected, success is deferred and rechecked every tick until the pairing tab is
@@ -210,7 +210,7 @@ namespace MobileWaiter.IikoPlugin
 
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            // Releases the timer and the last QR bitmap. Refresh1 only disposes the bitmaps it
+            // Releases the timer and the last QR bitmap. RefreshPairing only disposes the bitmaps it
             // replaces.
             _timer.Stop();
             _timer.Dispose();

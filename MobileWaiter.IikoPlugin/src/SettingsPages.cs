@@ -83,7 +83,7 @@ namespace MobileWaiter.IikoPlugin
             };
 
             foreach (var entry in pos.PaymentTypesForSettings())
-                list.Items.Add(new Entry(entry.Item1, entry.Item2, entry.Item3), entry.Item4);
+                list.Items.Add(new Entry(entry.Id, entry.Name, entry.Kind), entry.Enabled);
 
             // The list is editable only while payment is allowed. Its checks are still saved while
             // it is disabled.
@@ -98,9 +98,9 @@ namespace MobileWaiter.IikoPlugin
 
             paymentLayout.Controls.Add(allowBill);
             paymentLayout.Controls.Add(allowPay);
-            paymentLayout.Controls.Add(Text1("Выключено — официант не видит кнопку «Расчёт» и не закрывает счета." +
+            paymentLayout.Controls.Add(TextLabel("Выключено — официант не видит кнопку «Расчёт» и не закрывает счета." +
                 " Включено — рассчитывает только тот, у кого в iiko есть право принимать оплату."));
-            paymentLayout.Controls.Add(Text1("Способы оплаты в телефоне. Акты, кредиты и питание персонала обычно не нужны."));
+            paymentLayout.Controls.Add(TextLabel("Способы оплаты в телефоне. Акты, кредиты и питание персонала обычно не нужны."));
             paymentLayout.Controls.Add(list);
             paymentPage.Controls.Add(paymentLayout);
 
@@ -124,13 +124,13 @@ namespace MobileWaiter.IikoPlugin
             customersLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             customersLayout.Controls.Add(allowCustomers);
-            customersLayout.Controls.Add(Text1("Поиск гостя по телефону или имени, номер карты, NFC-карта." +
+            customersLayout.Controls.Add(TextLabel("Поиск гостя по телефону или имени, номер карты, NFC-карта." +
                 " Бонусы и скидки программы лояльности iiko начисляет сама касса, когда гость привязан к заказу."));
             customersLayout.Controls.Add(allowNew);
-            customersLayout.Controls.Add(Text1("Выключено — гостей заводят только на кассе, официант находит и привязывает." +
+            customersLayout.Controls.Add(TextLabel("Выключено — гостей заводят только на кассе, официант находит и привязывает." +
                 " Включено — в телефоне появится кнопка «Новый гость»: имя, телефон и номер карты."));
             customersLayout.Controls.Add(allowDiscounts);
-            customersLayout.Controls.Add(Text1("Права на скидки проверяет касса: без права официанта приложение попросит PIN менеджера."));
+            customersLayout.Controls.Add(TextLabel("Права на скидки проверяет касса: без права официанта приложение попросит PIN менеджера."));
 
             customersPage.Controls.Add(customersLayout);
 
@@ -145,21 +145,21 @@ namespace MobileWaiter.IikoPlugin
 
             // The three radios share one container, so Windows Forms keeps them mutually
             // exclusive.
-            var askRadio = Radio("Спрашивать после добавления", mode == "ask");
-            var scanRadio = Radio("Требовать марку", mode == "scan");
-            var laterRadio = Radio("Не спрашивать", mode == "later");
+            var askRadio = Radio("Спрашивать после добавления", mode == MarkModes.Ask);
+            var scanRadio = Radio("Требовать марку", mode == MarkModes.Scan);
+            var laterRadio = Radio("Не спрашивать", mode == MarkModes.Later);
 
             // Nine auto rows for seven controls, Save and status, then an empty stretching row.
             for (int i = 0; i < 9; i++) markingLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             markingLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             markingLayout.Controls.Add(askRadio);
-            markingLayout.Controls.Add(Text1("После отправки маркированного товара телефон спросит: «Привязать марки сейчас?» — можно «Позже»."));
+            markingLayout.Controls.Add(TextLabel("После отправки маркированного товара телефон спросит: «Привязать марки сейчас?» — можно «Позже»."));
             markingLayout.Controls.Add(scanRadio);
-            markingLayout.Controls.Add(Text1("Сканер открывается сразу после отправки. Пропустить можно, но марка всё равно понадобится до пречека."));
+            markingLayout.Controls.Add(TextLabel("Сканер открывается сразу после отправки. Пропустить можно, но марка всё равно понадобится до пречека."));
             markingLayout.Controls.Add(laterRadio);
-            markingLayout.Controls.Add(Text1("Ничего не открывается. У позиции значок «привязать марку» — официант нажмёт, когда марка будет под рукой."));
-            markingLayout.Controls.Add(Text1("В любом режиме iiko не печатает пречек и не закрывает заказ, пока у маркированных товаров нет марок.", Accent));
+            markingLayout.Controls.Add(TextLabel("Ничего не открывается. У позиции значок «привязать марку» — официант нажмёт, когда марка будет под рукой."));
+            markingLayout.Controls.Add(TextLabel("В любом режиме iiko не печатает пречек и не закрывает заказ, пока у маркированных товаров нет марок.", Accent));
 
             markingPage.Controls.Add(markingLayout);
 
@@ -174,11 +174,11 @@ namespace MobileWaiter.IikoPlugin
             for (int i = 0; i < 5; i++) reportLayout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             reportLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
-            reportLayout.Controls.Add(Text1("В телефоне у официанта есть личный кабинет: выручка, число заказов, средний чек и гости за сегодня, вчера, неделю и месяц."));
+            reportLayout.Controls.Add(TextLabel("В телефоне у официанта есть личный кабинет: выручка, число заказов, средний чек и гости за сегодня, вчера, неделю и месяц."));
             reportLayout.Controls.Add(allowHistory);
-            reportLayout.Controls.Add(Text1("Официант видит свои оплаченные заказы: стол, блюда, сумму и способ оплаты. Чужие заказы не видны."));
+            reportLayout.Controls.Add(TextLabel("Официант видит свои оплаченные заказы: стол, блюда, сумму и способ оплаты. Чужие заказы не видны."));
             reportLayout.Controls.Add(showRating);
-            reportLayout.Controls.Add(Text1("Место официанта среди коллег по выручке за выбранный период."));
+            reportLayout.Controls.Add(TextLabel("Место официанта среди коллег по выручке за выбранный период."));
             reportPage.Controls.Add(reportLayout);
 
             // Reads every tab, not only the visible one, so any Save button stores all settings.
@@ -187,7 +187,7 @@ namespace MobileWaiter.IikoPlugin
                 s.AllowHistory = allowHistory.Checked;
                 s.ShowRating = showRating.Checked;
                 // When no radio is checked, the mode falls back to "ask".
-                s.MarkMode = scanRadio.Checked ? "scan" : laterRadio.Checked ? "later" : "ask";
+                s.MarkMode = scanRadio.Checked ? MarkModes.Scan : laterRadio.Checked ? MarkModes.Later : MarkModes.Ask;
                 s.AllowPayment = allowPay.Checked;
                 s.AllowBill = allowBill.Checked;
                 // Only checked items are saved, even from a disabled list. Nothing checked gives
@@ -269,7 +269,7 @@ namespace MobileWaiter.IikoPlugin
             };
         }
 
-        private static Label Text1(string text, Color? color = null)
+        private static Label TextLabel(string text, Color? color = null)
         {
             return new Label
             {

@@ -11,7 +11,7 @@ namespace MobileWaiter.IikoPlugin
         /// <summary>
         /// The path is rebuilt on every access, so it follows PluginConfig.Folder.
         /// </summary>
-        private static string File1 { get { return Path.Combine(PluginConfig.Folder, "settings.json"); } }
+        private static string SettingsFile { get { return Path.Combine(PluginConfig.Folder, "settings.json"); } }
 
         /// <summary>
         /// Never throws. A missing file, a JSON null, or a read or parse error all give default
@@ -21,12 +21,12 @@ namespace MobileWaiter.IikoPlugin
         {
             try
             {
-                if (File.Exists(File1))
-                    return JsonSerializer.Deserialize<PosSettings>(File.ReadAllText(File1)) ?? new PosSettings();
+                if (File.Exists(SettingsFile))
+                    return JsonSerializer.Deserialize<PosSettings>(File.ReadAllText(SettingsFile)) ?? new PosSettings();
             }
             catch (Exception ex)
             {
-                log("Не прочитать " + File1 + ", настройки по умолчанию: " + ex.Message);
+                log("Не прочитать " + SettingsFile + ", настройки по умолчанию: " + ex.Message);
             }
 
             return new PosSettings();
@@ -36,7 +36,7 @@ namespace MobileWaiter.IikoPlugin
         {
             // Save, unlike Load, lets exceptions through, and the caller shows them.
             Directory.CreateDirectory(PluginConfig.Folder);
-            File.WriteAllText(File1, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(SettingsFile, JsonSerializer.Serialize(s, new JsonSerializerOptions { WriteIndented = true }));
         }
 
         public static void Apply(PosSettings s, WaiterService service, IikoPos pos)
