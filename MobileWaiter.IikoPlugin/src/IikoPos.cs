@@ -41,13 +41,13 @@ internal sealed class IikoPos : IPosGateway, IDisposable
     /// This field is static so the static helpers can log. Every constructor overwrites it, so with
     /// several instances the most recently built one receives these lines.
     /// </summary>
-    private static Action<string>? _rawLog;
+    private static Action<string>? _staticLog;
 
     public IikoPos(int licenseModuleId, Action<string> log)
     {
         _licenseModuleId = licenseModuleId;
         _log = log;
-        _rawLog = log;
+        _staticLog = log;
     }
 
     private static IOperationService Os => PluginContext.Operations;
@@ -221,9 +221,9 @@ internal sealed class IikoPos : IPosGateway, IDisposable
 
         var products = new List<MenuProduct>();
         var halls = Sections().ToList();
-        var outHalls = new HashSet<Guid>(halls.Select(s => s.Id));   // Раз на построение, не в MapProduct на каждое блюдо.
-        var outNames = halls.Select(s => s.Name).ToList();   // Названия наших залов — для журнала.
-        var skippedOut = 0;
+        var ourHalls = new HashSet<Guid>(halls.Select(s => s.Id));   // Раз на построение, не в MapProduct на каждое блюдо.
+        var ourHallNames = halls.Select(s => s.Name).ToList();   // Названия наших залов — для журнала.
+        var skippedInactive = 0;
         var skippedTypes = new Dictionary<ProductType, int>();
         var skippedNames = new List<string>();
         var seen = new HashSet<Guid>();
@@ -232,7 +232,7 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         foreach (var (p, groupId) in candidates)
         {
             if (!seen.Add(p.Id)) continue;
-            if (!p.IsActive) { skippedOut++; continue; }   // В iiko блюдо снимают с продажи галочкой «Активен» — так и с телефона.
+            if (!p.IsActive) { skippedInactive++; continue; }   // В iiko блюдо снимают с продажи галочкой «Активен» — так и с телефона.
             // Частота типов — итог самодиагностики, не событие построчно: по журналу видно,
             // сколько позиций отсекается и какими типами.
             if (!SellableTypes.Contains(p.Type)) { skippedTypes[p.Type] = skippedTypes.TryGetValue(p.Type, out var n) ? n + 1 : 1; continue; }
@@ -241,7 +241,7 @@ internal sealed class IikoPos : IPosGateway, IDisposable
             try
             {
                 // В меню — только блюда наших залов.
-                var product = MapProduct(p, outHalls, groupId);
+                var product = MapProduct(p, ourHalls, groupId);
                 // An empty list, not null, means the product is on the menus of other halls only.
                 // Null means it is on all our halls.
                 if (product.HallIds is { Count: 0 })
@@ -262,8 +262,8 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         // Only the first 15 skipped names are written, which keeps the line readable on large
         // menus.
         _log($"Меню: папок {groups.Count}, позиций в iiko {seen.Count}, в приложении {products.Count}; " +
-             $"неактивных {skippedOut}; другие типы: {(skippedTypes.Count == 0 ? "нет" : string.Join(", ", skippedTypes.Select(kv => $"{kv.Key} {kv.Value}")))}; " +
-             $"нет в меню наших залов ({string.Join(", ", outNames)}): " +
+             $"неактивных {skippedInactive}; другие типы: {(skippedTypes.Count == 0 ? "нет" : string.Join(", ", skippedTypes.Select(kv => $"{kv.Key} {kv.Value}")))}; " +
+             $"нет в меню наших залов ({string.Join(", ", ourHallNames)}): " +
              $"{skippedNames.Count}" + (skippedNames.Count == 0 ? "" : " — " + string.Join("; ", skippedNames.Take(15))));
 
         // This is a menu fingerprint: product count, group count and a hex sum of price and id
@@ -1039,7 +1039,7 @@ internal sealed class IikoPos : IPosGateway, IDisposable
     private static readonly Regex MarkedRx = new(@"\u043f\u0440\u0430\u043a\u0442\u0438\u043a\u043e\u0439\s+(?<id>[0-9a-f]{8}-[0-9a-f-]{27})");
 
     // Типы оплаты, включённые по умолчанию: наличные, карта и внешняя система.
-    private static readonly PaymentTypeKind[] SilentKinds = { PaymentTypeKind.Cash, PaymentTypeKind.Card, PaymentTypeKind.External };
+    private static readonly PaymentTypeKind[] DefaultKinds = { PaymentTypeKind.Cash, PaymentTypeKind.Card, PaymentTypeKind.External };
 
     private bool _paymentTypesLogged;
     /// <summary>
@@ -1061,16 +1061,16 @@ internal sealed class IikoPos : IPosGateway, IDisposable
     /// The default set is cash, card and external kinds whose name does not match NotForGuests.
     /// </summary>
     private static bool DefaultOn(IPaymentType t) =>
-        SilentKinds.Contains(t.Kind) && !NotForGuests.IsMatch(t.Name ?? "");
+        DefaultKinds.Contains(t.Kind) && !NotForGuests.IsMatch(t.Name ?? "");
 
     /// <summary>Все способы кассы с их включённостью для официантов — для экрана настроек.</summary>
-    public IReadOnlyList<(Guid Id, string Name, string Vid, bool Official)> PaymentTypesForSettings()
+    public IReadOnlyList<(Guid Id, string Name, string Kind, bool Enabled)> PaymentTypesForSettings()
     {
         var choice = _paymentChoice;
         return Os.GetPaymentTypes()
             .Where(t => t.IsEnabled && !t.IsHidden)
             .OrderBy(t => t.Name)
-            .Select(t => (t.Id, t.Name, Vid: KindName(t.Kind), Official: choice is null ? DefaultOn(t) : choice.Contains(t.Id)))
+            .Select(t => (t.Id, t.Name, Kind: KindName(t.Kind), Enabled: choice is null ? DefaultOn(t) : choice.Contains(t.Id)))
             .ToList();
     }
 
@@ -1264,19 +1264,19 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         // Keyed by client id, so a guest found by several queries appears only once.
         var found = new Dictionary<Guid, IClient>();
 
-        void add(IEnumerable<IClient>? list)
+        void Add(IEnumerable<IClient>? list)
         {
             foreach (var c in list ?? Enumerable.Empty<IClient>()) found[c.Id] = c;
         }
 
-        Call(() => add(Os.SearchClients(query, credentials, Resto.Front.Api.Data.Search.SearchType.Equals, Resto.Front.Api.Data.Search.ClientFields.All)));
+        Call(() => Add(Os.SearchClients(query, credentials, Resto.Front.Api.Data.Search.SearchType.Equals, Resto.Front.Api.Data.Search.ClientFields.All)));
 
         // Phone variants equal to the raw query are skipped, since the first search already
         // covered them.
-        foreach (var v in MobileWaiter.Core.Model.PhoneQuery.Variants(query).Where(v => v != query))
-            Call(() => add(Os.SearchClients(v, credentials, Resto.Front.Api.Data.Search.SearchType.Equals, Resto.Front.Api.Data.Search.ClientFields.Phone)));
+        foreach (var v in PhoneQuery.Variants(query).Where(v => v != query))
+            Call(() => Add(Os.SearchClients(v, credentials, Resto.Front.Api.Data.Search.SearchType.Equals, Resto.Front.Api.Data.Search.ClientFields.Phone)));
 
-        _rawLog?.Invoke($"Поиск гостей: в базе кассы {found.Count}, в чёрном списке {found.Values.Count(c => c.InBlacklist)}");
+        _staticLog?.Invoke($"Поиск гостей: в базе кассы {found.Count}, в чёрном списке {found.Values.Count(c => c.InBlacklist)}");
 
         // Поиск ничего не дал — добираем гостя прямым запросом по номеру телефона.
         if (found.Values.All(c => c.InBlacklist) && query.Trim().Length >= 4)
@@ -1284,8 +1284,8 @@ internal sealed class IikoPos : IPosGateway, IDisposable
             var digits = query.Trim();
             // Only variants of at least 10 characters are sent, one request each.
             if (found.Count == 0)
-                foreach (var v in MobileWaiter.Core.Model.PhoneQuery.Variants(digits).Where(v => v.Length >= 10))
-                    TryRemote(() => Os.TryGetClientByPhone(v, credentials), "телефону", add);
+                foreach (var v in PhoneQuery.Variants(digits).Where(v => v.Length >= 10))
+                    TryRemote(() => Os.TryGetClientByPhone(v, credentials), "телефону", Add);
         }
 
         return found.Values.Where(c => !c.InBlacklist).Select(MapCustomer).ToList();
@@ -1314,7 +1314,7 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         Submit(session, credentials);
 
         var client = Os.GetClientById(id);
-        _rawLog?.Invoke($"Новый гость {id}: карта {cardNumber ?? "—"}, iikoBiz {client.IikoBizId}");
+        _staticLog?.Invoke($"Новый гость {id}: карта {cardNumber ?? "—"}, iikoBiz {client.IikoBizId}");
         return MapCustomer(client);
     }
 
@@ -1324,12 +1324,12 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         try
         {
             var client = find();
-            _rawLog?.Invoke($"Поиск гостя по {by}: {(client is null ? "не найден" : $"найден {client.Id} iikoBiz {client.IikoBizId}")}");
+            _staticLog?.Invoke($"Поиск гостя по {by}: {(client is null ? "не найден" : $"найден {client.Id} iikoBiz {client.IikoBizId}")}");
             if (client is not null) add(new[] { client });
         }
         catch (Exception ex)
         {
-            _rawLog?.Invoke($"Поиск гостя по {by} не удался: {ex.GetType().Name}: {ex.Message}");
+            _staticLog?.Invoke($"Поиск гостя по {by} не удался: {ex.GetType().Name}: {ex.Message}");
         }
     }
 
@@ -1663,11 +1663,11 @@ internal sealed class IikoPos : IPosGateway, IDisposable
 
             // Times for the POS call, the follow-up fixes and the final read go to the log.
             var sw = System.Diagnostics.Stopwatch.StartNew();
-            var bid = Submit(session, credentials).Get(stub).Id;
+            var openedOrderId = Submit(session, credentials).Get(stub).Id;
             var fromIiko = sw.ElapsedMilliseconds;
-            EnsureWaiterAndClient(bid, w, reserve, credentials);
+            EnsureWaiterAndClient(openedOrderId, w, reserve, credentials);
             var afterFix = sw.ElapsedMilliseconds;
-            var order = Map(Os.GetOrderById(bid));
+            var order = Map(Os.GetOrderById(openedOrderId));
             _log($"Бронь открыта: касса {fromIiko} мс, гость и официант {afterFix - fromIiko} мс, чтение {sw.ElapsedMilliseconds - afterFix} мс");
             return order;
         }
@@ -1794,10 +1794,10 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         }
         catch (PaymentActionFailedException ex)
         {
-            _rawLog?.Invoke($"Касса не провела оплату ({ex.Reason}): {ex.Message} {ex.Details}");
+            _staticLog?.Invoke($"Касса не провела оплату ({ex.Reason}): {ex.Message} {ex.Details}");
             // Known refusal reasons get fixed texts. Any other reason is explained from the
             // details when present, otherwise from the message.
-            var q = ex.Reason switch
+            var text = ex.Reason switch
             {
                 PaymentActionFailedExceptionReason.EmployeeHasNoOpenCashShift => "Личная смена не открыта. Откройте её на кассе",
                 PaymentActionFailedExceptionReason.EmployeeCannotProcessPayments => "Нет прав принимать оплату",
@@ -1811,7 +1811,7 @@ internal sealed class IikoPos : IPosGateway, IDisposable
                 PaymentActionFailedExceptionReason.OrderIsEditing => "Заказ сейчас открыт на кассе. Попробуйте через минуту",
                 _ => "Касса не провела оплату. " + PosText.Explain(string.IsNullOrEmpty(ex.Details) ? ex.Message : ex.Details)
             };
-            throw new WaiterError("payment_failed", q, 409);
+            throw new WaiterError("payment_failed", text, 409);
         }
     }
 
@@ -1837,7 +1837,7 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         }
         catch (PermissionDeniedException ex)
         {
-            _rawLog?.Invoke($"Касса просит права ({ex.GetType().Name}): {ex.Message}");
+            _staticLog?.Invoke($"Касса просит права ({ex.GetType().Name}): {ex.Message}");
             throw new WaiterError("permission_required", "Нужно подтверждение менеджера. Введите PIN менеджера", 403);
         }
         catch (EntityModifiedException)
@@ -1857,19 +1857,19 @@ internal sealed class IikoPos : IPosGateway, IDisposable
         catch (EntityUsingException ex) when (ex.Message.IndexOf("reserve", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             // Отказ, связанный с бронью: текст кассы передаётся официанту.
-            _rawLog?.Invoke($"Касса отказала ({ex.GetType().Name}): {ex.Message}");
+            _staticLog?.Invoke($"Касса отказала ({ex.GetType().Name}): {ex.Message}");
             throw new WaiterError("pos_rejected", PosText.Explain(ex.Message), 409);
         }
         catch (ConstraintViolationException ex)
         {
-            _rawLog?.Invoke($"Касса отказала ({ex.GetType().Name}): {ex.Message}");
+            _staticLog?.Invoke($"Касса отказала ({ex.GetType().Name}): {ex.Message}");
             throw new WaiterError("pos_rejected", PosText.Explain(ex.Message), 409);
         }
         catch (Exception ex) when (ex is not WaiterError and not PaymentActionCancelledException and not PaymentActionFailedException and not EntityUsingException && (ex.GetType().Namespace ?? "").StartsWith("Resto.", StringComparison.Ordinal))
         {
             // Exceptions from outside Resto namespaces, and the payment exceptions, pass through
             // unchanged.
-            _rawLog?.Invoke($"Касса отказала ({ex.GetType().Name}): {ex.Message}");
+            _staticLog?.Invoke($"Касса отказала ({ex.GetType().Name}): {ex.Message}");
             throw new WaiterError("pos_rejected", PosText.Explain(ex.Message), 409);
         }
     }
