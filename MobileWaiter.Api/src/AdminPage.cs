@@ -50,8 +50,8 @@ namespace MobileWaiter.Api
             string svg;
             // Drawn at 6 pixels per module, but the stylesheet scales every svg to 280 by 280
             // pixels regardless.
-            using (var gen = new QRCoder.QRCodeGenerator())
-            using (var data = gen.CreateQrCode(link, QRCoder.QRCodeGenerator.ECCLevel.M))
+            using (var gen = new QRCodeGenerator())
+            using (var data = gen.CreateQrCode(link, QRCodeGenerator.ECCLevel.M))
             svg = new SvgQRCode(data).GetGraphic(6);
 
             var devices = service.Devices.Devices;

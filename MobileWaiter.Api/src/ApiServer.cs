@@ -115,7 +115,7 @@ namespace MobileWaiter.Api
             var path = ctx.RequestedPath.TrimEnd('/');
             try
             {
-                var result = await Route(ctx, ctx.Request.HttpVerb, path.Split(new[] { '/' }, System.StringSplitOptions.RemoveEmptyEntries));
+                var result = await Route(ctx, ctx.Request.HttpVerb, path.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries));
                 // Any POST or DELETE that returns without throwing advances the change counter
                 // before the response is written, which wakes long-polling phones. A request that
                 // throws doesn't bump it here (added items that fail to send bump it in their route).
@@ -206,9 +206,8 @@ namespace MobileWaiter.Api
                     return _service.GetHalls(me);
                 case (HttpVerbs.Get, "menu"):
                 {
-                    Guid orderId;
                     // A missing or unparsable orderId is passed as null.
-                    return _service.GetMenu(me, Guid.TryParse(ctx.Request.QueryString["orderId"], out orderId) ? (Guid?)orderId : null);
+                    return _service.GetMenu(me, Guid.TryParse(ctx.Request.QueryString["orderId"], out var orderId) ? orderId : null);
                 }
                 case (HttpVerbs.Get, "menu/images/{id}"):
                     // Here the image id is the third segment: menu/images/{id}.
@@ -262,10 +261,9 @@ namespace MobileWaiter.Api
 
                 case (HttpVerbs.Get, "reserves"):
                 {
-                    DateTime date;
                     // The date is parsed with the invariant culture. A missing or unparsable value
                     // is passed as null.
-                    return _service.GetReserves(me, DateTime.TryParse(ctx.Request.QueryString["date"], CultureInfo.InvariantCulture, DateTimeStyles.None, out date) ? (DateTime?)date : null);
+                    return _service.GetReserves(me, DateTime.TryParse(ctx.Request.QueryString["date"], CultureInfo.InvariantCulture, DateTimeStyles.None, out var date) ? date : null);
                 }
                 case (HttpVerbs.Get, "reserves/{id}"):
                     return _service.GetReserve(me, Guid.Parse(r[1]));
@@ -414,7 +412,7 @@ namespace MobileWaiter.Api
         private static string? BearerToken(IHttpContext ctx)
         {
             var h = ctx.Request.Headers["Authorization"];
-            return h != null && h.StartsWith("Bearer ", System.StringComparison.Ordinal) ? h.Substring(7).Trim() : null;
+            return h != null && h.StartsWith("Bearer ", StringComparison.Ordinal) ? h.Substring(7).Trim() : null;
         }
 
         /// <summary>
@@ -428,7 +426,7 @@ namespace MobileWaiter.Api
         private static async Task<T?> ReadOptionalBody<T>(IHttpContext ctx) where T : class
         {
             // Chunked bodies are refused with 411; a Content-Length header is required.
-            if ((ctx.Request.Headers["Transfer-Encoding"] ?? "").IndexOf("chunked", System.StringComparison.OrdinalIgnoreCase) >= 0)
+            if ((ctx.Request.Headers["Transfer-Encoding"] ?? "").IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
                 throw new WaiterError("length_required", "Нужен заголовок Content-Length", 411);
             var raw = await ctx.GetRequestBodyAsStringAsync();
             // The limit is 1,000,000 characters of decoded text, not bytes.
@@ -438,7 +436,7 @@ namespace MobileWaiter.Api
 
         private static async Task<T> ReadBody<T>(IHttpContext ctx) where T : class
         {
-            if ((ctx.Request.Headers["Transfer-Encoding"] ?? "").IndexOf("chunked", System.StringComparison.OrdinalIgnoreCase) >= 0)
+            if ((ctx.Request.Headers["Transfer-Encoding"] ?? "").IndexOf("chunked", StringComparison.OrdinalIgnoreCase) >= 0)
                 throw new WaiterError("length_required", "Нужен заголовок Content-Length", 411);
             var raw = await ctx.GetRequestBodyAsStringAsync();
             if (raw.Length > 1_000_000) throw new WaiterError("too_large", "Запрос слишком большой", 413);

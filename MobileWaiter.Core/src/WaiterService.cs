@@ -616,7 +616,7 @@ namespace MobileWaiter.Core
             Off(Settings.AllowDiscounts, "discounts_off", "Скидки и ценовые категории с телефона выключены в настройках QuaveNix на кассе");
             var order = EditableOrder(me, orderId);
             // A null category resets the order's category and needs no lookup.
-            if (priceCategoryId is { } id && _pos.GetPriceCategories().All(c => c.Id != (Guid?)id))
+            if (priceCategoryId is { } id && _pos.GetPriceCategories().All(c => c.Id != id))
                 throw WaiterError.NotFound("Ценовая категория");
             // If the category is unchanged, the order is returned without checking the manager
             // PIN.
@@ -994,10 +994,10 @@ namespace MobileWaiter.Core
         /// </summary>
         private Guid? HallOf(Order order)
         {
-            var hall = order.TableId is { } id
+            var table = order.TableId is { } id
                 ? _pos.GetHalls().SelectMany(h => h.Tables).FirstOrDefault(t => t.Id == id)
                 : null;
-            return hall?.HallId;
+            return table?.HallId;
         }
 
         public Menu GetMenu(StaffUser me, Guid? orderId = null)
